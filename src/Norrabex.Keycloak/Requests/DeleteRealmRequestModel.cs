@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class DeleteRealmRequestModel
+{
+    public string Realm { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class LogoutRequestModel
+{
+    public string RefreshToken { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class RefreshTokenRequestModel
+{
+    public string RefreshToken { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class RemoveGroupRequestModel
+{
+    public string GroupId { get; set; } = string.Empty;
+}

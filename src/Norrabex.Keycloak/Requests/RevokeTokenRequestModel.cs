@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class RevokeTokenRequestModel
+{
+    public string AccessToken { get; set; } = string.Empty;
+}

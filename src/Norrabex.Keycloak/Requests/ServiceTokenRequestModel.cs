@@ -1,0 +1,5 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class ServiceTokenRequestModel
+{
+}
