@@ -260,3 +260,47 @@ internal class ClientRepresentation
 
     public List<string> WebOrigins { get; set; } = ["*"];
 }
+
+internal class CreateRealmClientRequest
+{
+    public string Realm { get; set; } = string.Empty;
+
+    public string ClientId { get; set; } = string.Empty;
+
+    public string Secret { get; set; } = string.Empty;
+
+    public List<string> ClientRoles { get; set; } = [];
+
+    public List<string> RealmManagementRoles { get; set; } = [];
+
+    internal static CreateRealmClientRequest FromRequestModel(Requests.CreateRealmClientRequestModel model) => new()
+    {
+        Realm = model.Realm,
+        ClientId = model.ClientId,
+        Secret = model.Secret,
+        ClientRoles = model.ClientRoles,
+        RealmManagementRoles = model.RealmManagementRoles
+    };
+}
+
+internal class ClientLookupResponse
+{
+    public string Id { get; set; } = string.Empty;
+}
+
+internal class KeycloakRoleRepresentation
+{
+    public string Id { get; set; } = string.Empty;
+
+    public string Name { get; set; } = string.Empty;
+}
+
+internal class ServiceAccountUserResponse
+{
+    public string Id { get; set; } = string.Empty;
+}
+
+internal class ClientSecretResponse
+{
+    public string Value { get; set; } = string.Empty;
+}

@@ -136,3 +136,68 @@ internal class CreateRealmUserWithGroupHttpClient : BaseClient
         await CheckResponse(response, cancellation);
     }
 }
+
+internal class CreateRealmUserWithGroupRequest
+{
+    public string Realm { get; set; } = string.Empty;
+
+    public string Username { get; set; } = string.Empty;
+
+    public string Email { get; set; } = string.Empty;
+
+    public bool EmailVerified { get; set; }
+
+    public bool Enabled { get; set; }
+
+    public string FirstName { get; set; } = string.Empty;
+
+    public string LastName { get; set; } = string.Empty;
+
+    public string Password { get; set; } = string.Empty;
+
+    public string GroupId { get; set; } = string.Empty;
+
+    internal static CreateRealmUserWithGroupRequest FromRequestModel(Requests.CreateRealmUserWithGroupRequestModel model) => new()
+    {
+        Realm = model.Realm,
+        Username = model.Username,
+        Email = model.Email,
+        EmailVerified = model.EmailVerified,
+        Enabled = model.Enabled,
+        FirstName = model.FirstName,
+        LastName = model.LastName,
+        Password = model.Password,
+        GroupId = model.GroupId
+    };
+}
+
+internal class RealmUserRepresentation
+{
+    public string Username { get; set; } = string.Empty;
+
+    public string Email { get; set; } = string.Empty;
+
+    public bool EmailVerified { get; set; }
+
+    public bool Enabled { get; set; }
+
+    public string FirstName { get; set; } = string.Empty;
+
+    public string LastName { get; set; } = string.Empty;
+
+    public List<RealmUserCredential>? Credentials { get; set; }
+}
+
+internal class RealmUserCredential
+{
+    public string Type { get; set; } = string.Empty;
+
+    public string Value { get; set; } = string.Empty;
+
+    public bool Temporary { get; set; }
+}
+
+internal class RealmUserLookupResponse
+{
+    public string Id { get; set; } = string.Empty;
+}

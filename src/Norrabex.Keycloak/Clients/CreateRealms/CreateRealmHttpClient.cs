@@ -43,3 +43,15 @@ internal class CreateRealmHttpClient : BaseClient
         return message.Realm;
     }
 }
+
+internal class CreateRealmRequest
+{
+    public string Realm { get; set; } = string.Empty;
+
+    public bool Enabled { get; set; } = true;
+
+    internal static CreateRealmRequest FromRequestModel(Requests.CreateRealmRequestModel model) => new()
+    {
+        Realm = model.Realm
+    };
+}

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Norrabex.Helpers;
 using Norrabex.Json;
 using Norrabex.Keycloak.Resolvers;
-using KeycloakStore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Norrabex.Keycloak.Clients.CreateSubGroups;

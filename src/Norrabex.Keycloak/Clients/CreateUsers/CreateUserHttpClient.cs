@@ -176,4 +176,16 @@ internal class CreateUserRequest
     }
 }
 
+/// <summary>
+/// 
+/// </summary>
+internal class KeycloakCredential
+{
+    public string Type { get; set; } = string.Empty;
+
+    public string Value { get; set; } = string.Empty;
+
+    public bool Temporary { get; set; }
+}
+
 #endregion

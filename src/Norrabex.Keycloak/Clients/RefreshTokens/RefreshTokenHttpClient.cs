@@ -127,4 +127,41 @@ internal class RefreshTokenRequest
     }
 }
 #endregion
+
+#region ">> Response Message"
+
+/// <summary>
+/// 
+/// </summary>
+internal class RefreshTokenResponse
+{
+    public string access_token { get; set; } = string.Empty;
+
+    public int expires_in { get; set; }
+
+    public string refresh_token { get; set; } = string.Empty;
+
+    public int refresh_expires_in { get; set; }
+
+    public string token_type { get; set; } = string.Empty;
+
+    public string session_state { get; set; } = string.Empty;
+
+    public string scope { get; set; } = string.Empty;
+
+    internal RefreshTokenResponseModel ToResponseModel()
+    {
+        return new RefreshTokenResponseModel
+        {
+            AccessToken = this.access_token,
+            ExpiresIn = this.expires_in,
+            RefreshToken = this.refresh_token,
+            RefreshExpiresIn = this.refresh_expires_in,
+            TokenType = this.token_type,
+            SessionState = this.session_state,
+            Scope = this.scope
+        };
+    }
+}
+#endregion
 #endregion

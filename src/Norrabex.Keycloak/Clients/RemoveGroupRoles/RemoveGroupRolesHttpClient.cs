@@ -1,6 +1,6 @@
 namespace Norrabex.Keycloak.Clients.RemoveGroupRoles;
 
-using KeycloakStore;
+using static KeycloakStore;
 using Norrabex.Json;
 using Resolvers;
 using Responses;

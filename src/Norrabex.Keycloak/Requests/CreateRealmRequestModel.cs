@@ -1,0 +1,6 @@
+namespace Norrabex.Keycloak.Requests;
+
+public class CreateRealmRequestModel
+{
+    public string Realm { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace Norrabex.Secret;
+
+public interface ISecret
+{
+    Task<string> Get(string tenant, string name);
+}

@@ -1,0 +1,6 @@
+namespace Norrabex.Tenants;
+
+public interface ITenant
+{
+    string TenantCode { get; }
+}
