@@ -1,11 +1,7 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Norrabex.Json;
 using Norrabex.Keycloak.Handlers;
 using Norrabex.Keycloak.Requests;
 using Norrabex.Keycloak.Responses;
-using Norrabex.Tenants;
 
 namespace Norrabex.Keycloak.Tests;
 
@@ -33,6 +29,9 @@ public class ConfigureTests
         typeof(IKeycloakRequestHandler<GroupAssignUserRequestModel>),
         typeof(IKeycloakRequestHandler<GroupUnAssignUserRequestModel>),
         typeof(IKeycloakHandler<GetRoleRequestModel, RoleResponseModel>),
+        typeof(IKeycloakHandler<CreateSubGroupRequestModel, string>),
+        typeof(IKeycloakRequestHandler<UpdateGroupRolesRequestModel>),
+        typeof(IKeycloakRequestHandler<RemoveGroupRolesRequestModel>),
         typeof(IKeycloakHandler<CreateRealmRequestModel, string>),
         typeof(IKeycloakHandler<CreateRealmClientRequestModel, CreateRealmClientResponseModel>),
         typeof(IKeycloakHandler<CreateRealmGroupRequestModel, string>),
@@ -43,13 +42,7 @@ public class ConfigureTests
 
     private static IServiceProvider Build(Dictionary<string, string?> settings)
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Configuration.AddInMemoryCollection(settings);
-        builder.Services.AddMemoryCache();
-        builder.Services.AddSingleton<IJsonSerializer, NewtonsoftJsonSerializer>();
-        builder.Services.AddScoped<ITenant, Tenant>();
-        builder.ConfigureKeycloak();
-        return builder.Build().Services.CreateScope().ServiceProvider;
+        return StandInFixture.Scope(StandInFixture.Build(settings));
     }
 
     [Fact]

@@ -3,7 +3,7 @@ namespace Norrabex.Keycloak.Handlers;
 using Clients.CreateSubGroups;
 using Requests;
 
-public class CreateSubGroupRequestHandler
+public class CreateSubGroupRequestHandler : IKeycloakHandler<CreateSubGroupRequestModel, string>
 {
     private readonly CreateSubGroupHttpClient        _client;
     private readonly IServiceProvider _provider;

@@ -16,7 +16,7 @@ public class GetRoleRequestHandler(IServiceProvider provider)
 
     public async Task<RoleResponseModel> Handle(GetRoleRequestModel request, CancellationToken cancellationToken)
     {
-        var keyCache = $"{_tenant.TenantCode.Or("default")}_role_{request.Role}";
+        var keyCache = $"{_tenant.TenantCode.Or("default")}_role_{request.ClientId}_{request.Role}";
         var response = await _cache.GetOrCreateAsync(keyCache, async entry =>
         {
             var serviceToken = await GetServiceToken(cancellationToken);

@@ -17,7 +17,7 @@ public class GetUserProfileRequestHandler(IServiceProvider provider) : IKeycloak
 
     public async Task<GetUserProfileResponseModel> Handle(GetUserProfileRequestModel request, CancellationToken cancellationToken)
     {
-        var keyCache = $"{_tenant.TenantCode.Or("default")}_user_{request.Username}";
+        var keyCache = $"{_tenant.TenantCode.Or("default")}_user_{request.UserId}_{request.Username}";
         var user = await _cache.GetOrCreateAsync(keyCache, async x =>
         {
             var serviceToken = await GetServiceToken(cancellationToken);

@@ -23,6 +23,10 @@ internal static class HandlerUtils
         builder.Services.AddScoped<IKeycloakRequestHandler<UpdateGroupRequestModel>, UpdateGroupRequestHandler>(); 
         builder.Services.AddScoped<IKeycloakRequestHandler<UpdateGroupStatusRequestModel>, UpdateGroupStatusRequestHandler>(); 
         builder.Services.AddScoped<IKeycloakHandler<GetRoleRequestModel, RoleResponseModel>, GetRoleRequestHandler>();
+        builder.Services.AddScoped<GetRoleRequestHandler>();
+        builder.Services.AddScoped<IKeycloakHandler<CreateSubGroupRequestModel, string>, CreateSubGroupRequestHandler>();
+        builder.Services.AddScoped<IKeycloakRequestHandler<UpdateGroupRolesRequestModel>, UpdateGroupRolesRequestHandler>();
+        builder.Services.AddScoped<IKeycloakRequestHandler<RemoveGroupRolesRequestModel>, RemoveGroupRolesRequestHandler>();
         builder.Services.AddScoped<IKeycloakRequestHandler<RemoveUserRequestModel>, RemoveUserRequestHandler>();
         builder.Services.AddScoped<IKeycloakRequestHandler<UpdateUserGroupRequestModel>, UpdateUserGroupRequestHandler>();
         builder.Services.AddScoped<IKeycloakRequestHandler<RemoveUserGroupRequestModel>, RemoveUserGroupRequestHandler>();

@@ -5,7 +5,7 @@ using Clients.RemoveGroupRoles;
 using Requests;
 using Responses;
 
-public class RemoveGroupRolesRequestHandler
+public class RemoveGroupRolesRequestHandler : IKeycloakRequestHandler<RemoveGroupRolesRequestModel>
 {
     private readonly RemoveGroupRolesHttpClient       _client;
     private readonly IServiceProvider _provider;

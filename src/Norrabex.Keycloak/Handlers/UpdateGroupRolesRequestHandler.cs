@@ -5,7 +5,7 @@ using Clients.UpdateGroupRoles;
 using Requests;
 using Responses;
 
-public class UpdateGroupRolesRequestHandler
+public class UpdateGroupRolesRequestHandler : IKeycloakRequestHandler<UpdateGroupRolesRequestModel>
 {
     private readonly UpdateGroupRolesHttpClient       _client;
     private readonly IServiceProvider _provider;

@@ -121,7 +121,7 @@ internal class CreateRealmUserWithGroupHttpClient : BaseClient
     {
         var path = $"realms/{realm}/norrabex-plugin/groups/assign-users";
         var content = new StringContent(
-            await Serializer.SerializeAsync(new { GroupId = groupId, UserIds = new List<string> { userId } }),
+            await Serializer.SerializeAsync(new { GroupId = groupId, Users = new List<string> { userId } }),
             Encoding.UTF8,
             "application/json");
 

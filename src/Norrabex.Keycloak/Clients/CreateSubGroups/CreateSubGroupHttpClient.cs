@@ -55,7 +55,7 @@ internal class CreateSubGroupHttpClient
         await Task.CompletedTask;
 
         var path = $"admin/realms/{option.Realm?.Trim('/')}/groups/{request.ParentId}/children";
-        var content = new StringContent(_serializer.Serialize(request.GroupInfo), Encoding.UTF8, "application/json");
+        var content = new StringContent(_serializer.Serialize(new { Name = request.GroupInfo.GroupName }), Encoding.UTF8, "application/json");
         var message = new HttpRequestMessage
         {
             Method = HttpMethod.Post,
