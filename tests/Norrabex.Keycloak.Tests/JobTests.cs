@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Norrabex.Keycloak.Handlers;
 using Norrabex.Keycloak.Requests;
 using Norrabex.Keycloak.Responses;
+using static Norrabex.Keycloak.Tests.StandInFixture;
 
 namespace Norrabex.Keycloak.Tests;
 
@@ -9,8 +10,6 @@ namespace Norrabex.Keycloak.Tests;
 [Collection(nameof(StandInFixture))]
 public class JobTests(StandInFixture keycloak)
 {
-    private static string Name() => "n" + Guid.NewGuid().ToString("N")[..10];
-
     private Task<LoginResponseModel> Login(string username, string password)
         => keycloak.Send<LoginRequestModel, LoginResponseModel>(new() { Username = username, Password = password });
 

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Norrabex.Keycloak.Handlers;
 using Norrabex.Keycloak.Requests;
 using Norrabex.Keycloak.Responses;
+using static Norrabex.Keycloak.Tests.StandInFixture;
 
 namespace Norrabex.Keycloak.Tests;
 
@@ -10,8 +11,6 @@ namespace Norrabex.Keycloak.Tests;
 [Collection(nameof(StandInFixture))]
 public class RuleTests(StandInFixture keycloak)
 {
-    private static string Name() => "n" + Guid.NewGuid().ToString("N")[..10];
-
     private Task<GetUserProfileResponseModel> Profile(string userId, string tenant)
         => keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { UserId = userId }, tenant);
 

@@ -15,6 +15,9 @@ public sealed class StandInFixture : IAsyncLifetime
 {
     public const string Realm = "tests";
 
+    /// <summary>A fresh name, so that tests sharing the stand-in never meet.</summary>
+    public static string Name() => "n" + Guid.NewGuid().ToString("N")[..10];
+
     public StandIn StandIn { get; } = StandIn.Build(
         ["--urls", "http://127.0.0.1:0", "--standin:realm=" + Realm, "--standin:client=tests-api", "--standin:secret=tests-secret"]);
 
