@@ -58,11 +58,11 @@ public class StandIn
             var form = await request.ReadFormAsync();
             lock (State)
             {
-                var found = CheckClient(realm, form);
+                var (found, client) = CheckClient(realm, form);
                 switch (form["grant_type"].ToString())
                 {
                     case "client_credentials":
-                        return Issue(found, new Session { Realm = realm, UserId = found.Clients.First(c => c.ClientId == form["client_id"]).ServiceAccountUserId });
+                        return Issue(found, new Session { Realm = realm, UserId = client.ServiceAccountUserId });
                     case "password":
                         var user = found.Users.FirstOrDefault(u => u.Username.Equals(form["username"], StringComparison.OrdinalIgnoreCase));
                         if (user == null || user.Password != form["password"])
@@ -445,12 +445,12 @@ public class StandIn
         return client;
     }
 
-    private Realm CheckClient(string realm, IFormCollection form)
+    private (Realm Realm, Client Client) CheckClient(string realm, IFormCollection form)
     {
         var found = FindRealm(realm);
-        if (!found.Clients.Any(c => c.ClientId == form["client_id"] && c.Secret == form["client_secret"]))
-            throw new StandInError(401, "unauthorized_client");
-        return found;
+        var client = found.Clients.FirstOrDefault(c => c.ClientId == form["client_id"] && c.Secret == form["client_secret"])
+            ?? throw new StandInError(401, "unauthorized_client");
+        return (found, client);
     }
 
     private IResult Issue(Realm realm, Session session)
