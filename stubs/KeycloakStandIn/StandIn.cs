@@ -292,6 +292,8 @@ public class StandIn
                 if (found.Clients.Any(c => c.ClientId == clientId))
                     throw new StandInError(409, "Client " + clientId + " already exists");
                 var client = AddClient(found, clientId, Text(body, "secret"), Flag(body, "serviceAccountsEnabled") ?? false);
+                client.RedirectUris.AddRange(body["redirectUris"]?.AsArray().Select(uri => uri!.ToString()) ?? []);
+                client.WebOrigins.AddRange(body["webOrigins"]?.AsArray().Select(origin => origin!.ToString()) ?? []);
                 return Results.Created(Location(request, client.Id), null);
             }
         });

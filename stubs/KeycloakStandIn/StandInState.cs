@@ -52,6 +52,8 @@ public class Client
     public string ClientId { get; set; } = string.Empty;
     [JsonIgnore] public string Secret { get; set; } = string.Empty;
     [JsonIgnore] public string? ServiceAccountUserId { get; set; }
+    [JsonIgnore] public List<string> RedirectUris { get; } = [];
+    [JsonIgnore] public List<string> WebOrigins { get; } = [];
     [JsonIgnore] public List<Role> Roles { get; } = [];
 }
 

@@ -87,7 +87,8 @@ public class JobTests(StandInFixture keycloak)
     public async Task GetUserProfile_ByIdAndByUsername()
     {
         var first = keycloak.AddUser(Name());
-        var second = keycloak.AddUser(Name());
+        var second = keycloak.AddUser(Name() + "+ana@example.org");
+        var later = Name();
 
         var byId1 = await keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { UserId = first.Id });
         var byId2 = await keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { UserId = second.Id });
@@ -97,7 +98,9 @@ public class JobTests(StandInFixture keycloak)
         Assert.Equal(second.Username, byId2.Username);
         Assert.Equal(second.Id, byName.Id);
         await Assert.ThrowsAsync<UncaughtException>(() =>
-            keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { Username = Name() }));
+            keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { Username = later }));
+        var third = keycloak.AddUser(later);
+        Assert.Equal(third.Id, (await keycloak.Send<GetUserProfileRequestModel, GetUserProfileResponseModel>(new() { Username = later })).Id);
     }
 
     [Fact]
@@ -328,6 +331,7 @@ public class JobTests(StandInFixture keycloak)
         Assert.Equal(created.InternalId, again.InternalId);
         Assert.Equal(["reader", "writer"], client.Roles.Select(r => r.Name));
         Assert.Equal(["manage-users", "view-users"], account.ClientRoles[management.Id].Order());
+        Assert.Empty(client.RedirectUris.Concat(client.WebOrigins));
     }
 
     [Fact]
@@ -347,7 +351,7 @@ public class JobTests(StandInFixture keycloak)
         var group = keycloak.AddGroup("staff", realm);
         var request = new CreateRealmUserWithGroupRequestModel
         {
-            Realm = realm, Username = "ana", Password = "pw-27", Enabled = true, FirstName = "Ana", GroupId = group.Id
+            Realm = realm, Username = "ana+lima@example.org", Password = "pw-27", Enabled = true, FirstName = "Ana", GroupId = group.Id
         };
 
         var id = await keycloak.Send<CreateRealmUserWithGroupRequestModel, string>(request);
@@ -355,7 +359,7 @@ public class JobTests(StandInFixture keycloak)
 
         var user = keycloak.Read(r => r.Users.Single(u => u.Id == id), realm);
         Assert.Equal(id, again);
-        Assert.Equal(("ana", "pw-27"), (user.Username, user.Password));
+        Assert.Equal(("ana+lima@example.org", "pw-27"), (user.Username, user.Password));
         Assert.Equal([group.Id], user.Groups);
     }
 

@@ -2,7 +2,9 @@ using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Norrabex.Keycloak.Handlers;
 using Norrabex.Keycloak.Requests;
+using Norrabex.Keycloak.Resolvers;
 using Norrabex.Keycloak.Responses;
+using Norrabex.Secret;
 using static Norrabex.Keycloak.Tests.StandInFixture;
 
 namespace Norrabex.Keycloak.Tests;
@@ -132,6 +134,55 @@ public class RuleTests(StandInFixture keycloak)
 
         Assert.Equal(first.Id, (await Role(one.Id)).Id);
         Assert.Equal(two.Roles[0].Id, (await Role(two.Id)).Id);
+    }
+
+    [Fact]
+    public async Task NothingBack_IsNotCached()
+    {
+        var handler = new EmptyOnceHandler();
+        var library = StandInFixture.Build(keycloak.Settings(), services =>
+            services.AddHttpClient("keycloak").ConfigurePrimaryHttpMessageHandler(() => handler));
+        var scope = StandInFixture.Scope(library);
+        var token = scope.GetRequiredService<ServiceTokenRequestHandler>();
+        Task<RoleResponseModel> Role() => scope.GetRequiredService<IKeycloakHandler<GetRoleRequestModel, RoleResponseModel>>()
+            .Handle(new() { ClientId = "c", Role = "reader" }, default);
+
+        var noToken = await Assert.ThrowsAsync<UncaughtException>(() => token.Handle(new(), default));
+        Assert.Equal("t", (await token.Handle(new(), default)).AccessToken);
+        var noRole = await Assert.ThrowsAsync<UncaughtException>(Role);
+        Assert.Equal("r", (await Role()).Id);
+        Assert.Equal(("IDP_SERVICE_TOKEN_FAILED", "IDP_GET_ROLE_FAILED"), (noToken.Code, noRole.Code));
+    }
+
+    [Fact]
+    public async Task SaasResolver_FailedSecretFetchIsTriedAgain()
+    {
+        var library = StandInFixture.Build(keycloak.Settings(), services => services.AddSingleton<ISecret, FlakySecret>());
+        var resolver = new SaasKeycloakConfigResolver(StandInFixture.Scope(library, Name()));
+
+        await Assert.ThrowsAsync<HttpRequestException>(resolver.GetOptionAsync);
+        Assert.Equal("tests", (await resolver.GetOptionAsync()).Realm);
+    }
+
+    /// <summary>Answers the first request to each path with an empty body, and every later one with a token and a role.</summary>
+    private class EmptyOnceHandler : HttpMessageHandler
+    {
+        private readonly HashSet<string> _answered = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var body = _answered.Add(request.RequestUri!.AbsolutePath) ? "" : "{\"access_token\":\"t\",\"id\":\"r\",\"name\":\"reader\"}";
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
+        }
+    }
+
+    /// <summary>A secret store whose first answer fails, as in a passing outage.</summary>
+    private class FlakySecret : ISecret
+    {
+        private int _calls;
+
+        public Task<string> Get(string tenant, string name)
+            => ++_calls == 1 ? throw new HttpRequestException("outage") : Task.FromResult("{\"realm\":\"tests\"}");
     }
 
     /// <summary>Answers every token request with a token and every other request with one status.</summary>

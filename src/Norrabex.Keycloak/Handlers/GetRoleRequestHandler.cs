@@ -31,6 +31,7 @@ public class GetRoleRequestHandler(IServiceProvider provider)
 
         if (response == null)
         {
+            _cache.Remove(keyCache);
             UncaughtException.Throw(
                 "IDP_GET_ROLE_FAILED",
                 "An error occurred. Please try again later.");

@@ -39,6 +39,7 @@ public class GetUserProfileRequestHandler(IServiceProvider provider) : IKeycloak
 
         if (user == null)
         {
+            _cache.Remove(keyCache);
             UncaughtException.Throw(
                 "IDP_USER_PROFILE_FAILED",
                 "An unexpected error occurred on the server. Please try again later or contact support.");

@@ -36,6 +36,7 @@ public class ServiceTokenRequestHandler
 
         if (response == null)
         {
+            _cache.Remove(key);
             UncaughtException.Throw("IDP_SERVICE_TOKEN_FAILED", "An error occurred. Please try again later.");
         }
 

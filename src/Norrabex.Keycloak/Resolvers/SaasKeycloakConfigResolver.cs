@@ -25,6 +25,11 @@ internal class SaasKeycloakConfigResolver : IKeycloakConfigResolver
 
     public Task<KeycloakStore.KeycloakOption> GetOptionAsync()
     {
+        if (_store.Options.TryGetValue(_tenant.TenantCode, out var option) && option.IsFaulted)
+        {
+            _store.Options.TryRemove(new(_tenant.TenantCode, option));
+        }
+
         return _store.Options.GetOrAdd(_tenant.TenantCode, async tenant =>
         {
             var result = await _secret.Get(tenant, "iam");

@@ -256,9 +256,9 @@ internal class ClientRepresentation
 
     public bool DirectAccessGrantsEnabled { get; set; } = true;
 
-    public List<string> RedirectUris { get; set; } = ["*"];
+    public List<string> RedirectUris { get; set; } = [];
 
-    public List<string> WebOrigins { get; set; } = ["*"];
+    public List<string> WebOrigins { get; set; } = [];
 }
 
 internal class CreateRealmClientRequest

@@ -101,7 +101,7 @@ internal class CreateRealmUserWithGroupHttpClient : BaseClient
         var request = new HttpRequestMessage
         {
             Method = HttpMethod.Get,
-            RequestUri = KeycloakUtils.AppendUri(_keycloakUrl, $"admin/realms/{realm}/users?username={username}&exact=true")
+            RequestUri = KeycloakUtils.AppendUri(_keycloakUrl, $"admin/realms/{realm}/users?username={Uri.EscapeDataString(username)}&exact=true")
         };
 
         var response = await client.SendAsync(request, cancellation);

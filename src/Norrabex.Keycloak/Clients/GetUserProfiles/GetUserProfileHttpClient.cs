@@ -68,7 +68,7 @@ internal class GetUserProfileHttpClient : BaseClient
         await Task.CompletedTask;
 
         var path = string.IsNullOrWhiteSpace(request.UserId)
-            ? $"admin/realms/{option.Realm?.Trim('/')}/users?username={request.Username}"
+            ? $"admin/realms/{option.Realm?.Trim('/')}/users?username={Uri.EscapeDataString(request.Username)}"
             : $"admin/realms/{option.Realm?.Trim('/')}/users/{request.UserId}";
 
         return new()
