@@ -22,13 +22,13 @@ public class CreateRealmClientRequestHandler : IKeycloakHandler<CreateRealmClien
         var token = await GetServiceToken(cancellationToken);
         _client.SetConfig("service_token", token);
 
-        var creatclientResponseModel = await _client.ExecuteAsync(CreateRealmClientRequest.FromRequestModel(request), cancellationToken);
+        var createClientResponse = await _client.ExecuteAsync(CreateRealmClientRequest.FromRequestModel(request), cancellationToken);
 
         return new CreateRealmClientResponseModel
         {
-            ClientId = creatclientResponseModel.ClientId,
-            InternalId = creatclientResponseModel.InternalId,
-            Secret = creatclientResponseModel.Secret,
+            ClientId = createClientResponse.ClientId,
+            InternalId = createClientResponse.InternalId,
+            Secret = createClientResponse.Secret,
         };
     }
     private async Task<string> GetServiceToken(CancellationToken cancellation)
