@@ -78,9 +78,9 @@ internal class CreateSubGroupHttpClient
     private async Task CheckResponse(HttpResponseMessage response, CancellationToken cancellation = default)
     {
         var status = response.StatusCode;
-        if ((int)status >= 400)
+        if (status >= System.Net.HttpStatusCode.BadRequest)
         {
-            if ((int)status >= 500)
+            if (status >= System.Net.HttpStatusCode.InternalServerError)
             {
                 await ThrowInternalServerError(response, cancellation);
             }
