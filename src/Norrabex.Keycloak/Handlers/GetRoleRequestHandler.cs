@@ -43,6 +43,6 @@ public class GetRoleRequestHandler(IServiceProvider provider)
     private async Task<string> GetServiceToken(CancellationToken cancellation)
     {
         return (await provider.GetRequiredService<ServiceTokenRequestHandler>()
-            .Handle(new ServiceTokenRequestModel(), cancellation)!).AccessToken;
+            .Handle(new ServiceTokenRequestModel(), cancellation)).AccessToken;
     }
 }

@@ -51,6 +51,6 @@ public class GetUserProfileRequestHandler(IServiceProvider provider) : IKeycloak
     private async Task<string> GetServiceToken(CancellationToken cancellation)
     {
         return (await provider.GetRequiredService<ServiceTokenRequestHandler>()
-            .Handle(new ServiceTokenRequestModel(), cancellation)!).AccessToken;
+            .Handle(new ServiceTokenRequestModel(), cancellation)).AccessToken;
     }
 }

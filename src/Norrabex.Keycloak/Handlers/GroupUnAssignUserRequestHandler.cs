@@ -20,6 +20,6 @@ public class GroupUnAssignUserRequestHandler(IServiceProvider provider) : IKeycl
     private async Task<string> GetServiceToken(CancellationToken cancellation)
     {
         return (await provider.GetRequiredService<ServiceTokenRequestHandler>()
-            .Handle(new ServiceTokenRequestModel(), cancellation)!).AccessToken;
+            .Handle(new ServiceTokenRequestModel(), cancellation)).AccessToken;
     }
 }

@@ -26,6 +26,6 @@ public class RemoveGroupRequestHandler : IKeycloakRequestHandler<RemoveGroupRequ
     private async Task<string> GetServiceToken(CancellationToken cancellation)
     {
         return (await _provider.GetRequiredService<ServiceTokenRequestHandler>()
-            .Handle(new ServiceTokenRequestModel(), cancellation)!).AccessToken;
+            .Handle(new ServiceTokenRequestModel(), cancellation)).AccessToken;
     }
 }

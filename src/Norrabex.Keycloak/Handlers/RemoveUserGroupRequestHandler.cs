@@ -33,6 +33,6 @@ public class RemoveUserGroupRequestHandler : IKeycloakRequestHandler<RemoveUserG
     private async Task<string> GetServiceToken(CancellationToken cancellation)
     {
         return (await _provider.GetRequiredService<ServiceTokenRequestHandler>()
-            .Handle(new ServiceTokenRequestModel(), cancellation)!).AccessToken;
+            .Handle(new ServiceTokenRequestModel(), cancellation)).AccessToken;
     }
 }
