@@ -21,7 +21,7 @@ public class ResetPasswordRequestHandler : IKeycloakRequestHandler<ResetPassword
 
         _client.SetConfig("service_token", token);
 
-        _client.SetConfig("user_code", request.UserId);
+        _client.SetConfig(ResetPasswordHttpClient.UserCode, request.UserId);
 
         await _client.ExecuteAsync(ResetPasswordRequest.FromRequestModel(request), cancellationToken);
     }

@@ -21,7 +21,7 @@ public class UpdateUserProfileRequestHandler : IKeycloakRequestHandler<UpdateUse
 
         _client.SetConfig("service_token", token);
 
-        _client.SetConfig("user_code", request.UserId);
+        _client.SetConfig(UpdateUserProfileHttpClient.UserCode, request.UserId);
 
         await _client.ExecuteAsync(UpdateUserProfileRequest.FromRequestModel(request), cancellationToken);
     }
