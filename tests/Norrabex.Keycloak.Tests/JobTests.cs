@@ -6,7 +6,7 @@ using static Norrabex.Keycloak.Tests.StandInFixture;
 
 namespace Norrabex.Keycloak.Tests;
 
-/// <summary>One test a job of ../shared/JOBS.md (job 0 is in ConfigureTests), through the library's handlers.</summary>
+/// <summary>One test a job, through the library's handlers; configuring the library is in ConfigureTests.</summary>
 [Collection(nameof(StandInFixture))]
 public class JobTests(StandInFixture keycloak)
 {
